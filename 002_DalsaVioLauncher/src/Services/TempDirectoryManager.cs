@@ -1,0 +1,112 @@
+using System;
+using System.IO;
+using DalsaVio.Core;
+
+namespace DalsaVio.Launcher.Services;
+
+/// <summary>
+/// Yazılım kapatıldığında oluşturulan dizinlerin tamamı anında silinir.
+/// </summary>
+public class TempDirectoryManager : IDisposable
+{
+    private static TempDirectoryManager? _instance;
+    public static TempDirectoryManager Instance => _instance ??= new TempDirectoryManager();
+
+    private readonly string _sessionRoot;
+    public string SessionRoot => _sessionRoot;
+
+    private bool _disposed;
+
+    public TempDirectoryManager()
+    {
+        var baseTemp = Path.Combine(Path.GetTempPath(), "DalsaVio");
+        // A new GUID per instance gives each run its own folder, so concurrent app instances do
+        // not share or delete each other's files.
+        _sessionRoot = Path.Combine(baseTemp, $"session_{Guid.NewGuid():N}");
+
+        try
+        {
+            if (!Directory.Exists(_sessionRoot))
+                Directory.CreateDirectory(_sessionRoot);
+        }
+        catch (Exception)
+        {
+        }
+
+        // Cleanup runs on normal exit and on an unhandled exception; the _disposed flag makes
+        // repeated calls harmless.
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => CleanUp();
+        AppDomain.CurrentDomain.UnhandledException += (s, e) => CleanUp();
+
+        // Stale-folder cleanup runs in the background so startup is not delayed. Only folders not
+        // written for more than 24 hours are removed, which leaves other running sessions alone.
+        _ = System.Threading.Tasks.Task.Run(() => CleanupOldSessions(baseTemp));
+    }
+
+    private static void CleanupOldSessions(string baseTemp)
+    {
+        try
+        {
+            if (!Directory.Exists(baseTemp)) return;
+            var now = DateTime.UtcNow;
+            // Each deletion is best-effort, so one locked folder does not stop the others from
+            // being removed.
+            foreach (var dir in Directory.GetDirectories(baseTemp, "*session_*"))
+            {
+                if (now - Directory.GetLastWriteTimeUtc(dir) > TimeSpan.FromHours(24))
+                    BestEffort.DeleteDirectory(dir); // kilitli kalan yarım çıktı tüm temizliği durdurmasın
+            }
+
+            foreach (var dir in Directory.GetDirectories(baseTemp, "*export_stage_*"))
+            {
+                if (now - Directory.GetLastWriteTimeUtc(dir) > TimeSpan.FromHours(24))
+                    BestEffort.DeleteDirectory(dir);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            AppLog.Warn("Could not clean up old temporary folders", ex);
+        }
+    }
+
+    public string CreateSubdirectory(string name)
+    {
+        var dirPath = Path.Combine(_sessionRoot, name);
+        if (!Directory.Exists(dirPath))
+            Directory.CreateDirectory(dirPath);
+
+        return dirPath;
+    }
+
+    public void CleanUp()
+    {
+        if (_disposed) return;
+        // Set before deleting, so a failed delete is not retried by the exit or
+        // unhandled-exception handlers or the finalizer.
+        _disposed = true;
+
+        try
+        {
+            if (Directory.Exists(_sessionRoot))
+            {
+                // Recursive delete removes the sfx files and any subdirectories; a file still held
+                // open makes it fail, and the error is swallowed.
+                Directory.Delete(_sessionRoot, true);
+            }
+        }
+        catch (Exception)
+        {
+        }
+    }
+
+    public void Dispose()
+    {
+        CleanUp();
+        GC.SuppressFinalize(this);
+    }
+
+    ~TempDirectoryManager()
+    {
+        CleanUp();
+    }
+}
