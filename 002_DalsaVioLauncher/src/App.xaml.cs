@@ -148,7 +148,7 @@ namespace DalsaVio.Launcher
 
                 var dummyPlaintext = System.Text.Encoding.UTF8.GetBytes("ANTIGRAVITY_CHARACTER_SECURITY_VALIDATION_STRING");
                 using var dummyEncStream = new MemoryStream(AssetEncryptionService.EncryptToBytes(dummyPlaintext));
-                bool isEncrypted = AssetEncryptionService.IsEncrypted(dummyEncStream);
+                bool isEncrypted = AssetEncryptionService.IsEncryptedContainer(dummyEncStream);
                 using var decStream = AssetEncryptionService.DecryptToMemoryStream(dummyEncStream);
                 byte[] decryptedData = decStream.ToArray();
 

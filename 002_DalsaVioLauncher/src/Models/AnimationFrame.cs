@@ -26,12 +26,12 @@ public class AnimationFrame
 
     public AnimationFrame(
         BitmapSource image,
-        ClipMovement movement = ClipMovement.Still,
+        ClipMovement movement = ClipMovement.StayInPlace,
         double speedMultiplier = 1.0,
         bool isClipTransition = false,
         bool flipHorizontal = false,
         string? audioFilePath = null,
-        ClipBehaviorState behaviorState = ClipBehaviorState.Normal,
+        ClipBehaviorState behaviorState = ClipBehaviorState.Auto,
         byte[]? precomputedAlphaGrid = null)
     {
         Image = image;

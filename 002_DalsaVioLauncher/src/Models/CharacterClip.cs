@@ -85,19 +85,19 @@ public class CharacterClip : INotifyPropertyChanged
 
     public string MovementDescription => ClipMovement switch
     {
-        ClipMovement.WalkSequence => "🚶 Walks across screen",
-        ClipMovement.FlySequence => "✨ Flying across sky",
-        ClipMovement.Levitate => "🌸 Levitating in-place",
-        ClipMovement.Stationary => "🧍 Grounded in-place (Stationary)",
+        ClipMovement.WalkAcrossScreen => "🚶 Walks across screen",
+        ClipMovement.FlyAcrossSky => "✨ Flying across sky",
+        ClipMovement.HoverInPlace => "🌸 Levitating in-place",
+        ClipMovement.StayInPlace => "🧍 Grounded in-place (Stationary)",
         _ => "🚶 Walks across screen"
     };
 
     public string MovementBadgeText => ClipMovement switch
     {
-        ClipMovement.WalkSequence => "👣 Walk",
-        ClipMovement.FlySequence => "🕊️ Fly",
-        ClipMovement.Levitate => "🧘 Hover",
-        ClipMovement.Stationary => "🧍 Stay",
+        ClipMovement.WalkAcrossScreen => "👣 Walk",
+        ClipMovement.FlyAcrossSky => "🕊️ Fly",
+        ClipMovement.HoverInPlace => "🧘 Hover",
+        ClipMovement.StayInPlace => "🧍 Stay",
         _ => "👣 Walk"
     };
 

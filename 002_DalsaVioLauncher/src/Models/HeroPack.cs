@@ -183,7 +183,7 @@ public class HeroPack : INotifyPropertyChanged
     /// <summary>
     /// A pack with no clips counts as standing, unless the user has picked a motion.
     /// </summary>
-    public ClipMovement EffectiveMotion => _motionOverride ?? (Manifest.Clips.Count > 0 ? Manifest.Clips[0].Movement : ClipMovement.Standing);
+    public ClipMovement EffectiveMotion => _motionOverride ?? (Manifest.Clips.Count > 0 ? Manifest.Clips[0].Movement : ClipMovement.StayInPlace);
     public AuraEffectType EffectiveAura => _auraOverride ?? Manifest.AuraType;
 
     private AuraEffectType? _auraOverride = null;
@@ -329,9 +329,9 @@ public class HeroPack : INotifyPropertyChanged
         {
             return EffectiveMotion switch
             {
-                ClipMovement.Walking => MovementMode.WalkingOnBottomEdge,
-                ClipMovement.Flying => MovementMode.FreeFloating,
-                _ => Manifest.MovementMode is MovementMode.WalkingOnBottomEdge or MovementMode.FreeFloating ? MovementMode.StandingInPlace : Manifest.MovementMode
+                ClipMovement.WalkAcrossScreen => MovementMode.BounceLeftAndRight,
+                ClipMovement.FlyAcrossSky => MovementMode.SkyFlyingGlide,
+                _ => Manifest.MovementMode is MovementMode.BounceLeftAndRight or MovementMode.SkyFlyingGlide ? MovementMode.LevitatingFloat : Manifest.MovementMode
             };
         }
     }
@@ -509,10 +509,10 @@ public class HeroPack : INotifyPropertyChanged
 
     public string AltitudeBadge => EffectiveAltitude switch
     {
-        CharacterAltitude.FloorWalker => "Floor",
-        CharacterAltitude.WindowClimber => "Window",
-        CharacterAltitude.FloatingSpirit => "Float",
-        CharacterAltitude.SkyHigh => "Sky",
+        CharacterAltitude.TaskbarGround => "Floor",
+        CharacterAltitude.WindowTop => "Window",
+        CharacterAltitude.MidScreen => "Float",
+        CharacterAltitude.HighSky => "Sky",
         _ => "Floor"
     };
 

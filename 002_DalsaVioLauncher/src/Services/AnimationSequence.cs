@@ -238,7 +238,7 @@ public partial class AnimationSequence
                     // is recorded.
                     int stateEndIndex = tempSlots.Count - 1;
 
-                    if (stateEndIndex >= stateStartIndex && clip.BehaviorState != ClipBehaviorState.None)
+                    if (stateEndIndex >= stateStartIndex && clip.BehaviorState != ClipBehaviorState.Auto)
                     {
                         if (!stateRanges.TryGetValue(clip.BehaviorState, out var existingRange))
                         {
@@ -361,7 +361,7 @@ public partial class AnimationSequence
                     FilePath = zrameFiles[i],
                     EntryName = Path.GetFileName(zrameFiles[i]),
                     Movement = _movementOverride ?? clip.ClipMovement,
-                    BehaviorState = ClipBehaviorState.None,
+                    BehaviorState = ClipBehaviorState.Auto,
                     SpeedMultiplier = clip.SpeedMultiplier,
                     IsClipTransition = i == 0,
                     FlipHorizontal = clip.FlipHorizontal,
@@ -577,8 +577,8 @@ public partial class AnimationSequence
             totalCount = _slots.Count;
             if (totalCount == 0) return null;
 
-            // A state of None, or one with no range, plays the whole sequence.
-            if (state != ClipBehaviorState.None && _stateRanges.TryGetValue(state, out var range))
+            // A state of Auto, or one with no range, plays the whole sequence.
+            if (state != ClipBehaviorState.Auto && _stateRanges.TryGetValue(state, out var range))
             {
                 startIdx = range.Start;
                 endIdx = range.End;

@@ -82,14 +82,14 @@ public class DesktopHeroHub
 
     private bool _isInitialized;
 
-    public void Initialize(bool startTray = true)
+    public void Initialize(bool hideToTray = true)
     {
         // Timers and handlers are attached only once. A repeated call would stack duplicate tick
         // and mute handlers.
         if (_isInitialized) return;
         _isInitialized = true;
 
-        if (startTray)
+        if (hideToTray)
             EnsureTrayIcon();
 
         _collisionTimer.Interval = TimeSpan.FromMilliseconds(120);

@@ -277,14 +277,40 @@ public class SoundEffectManager
         }
     }
 
+    private bool _nextFootstepOnSecondPlayer;
+
     public void PlayFootstep(double pan = 0)
     {
+        if (!_enableFootsteps || _isMuted || _volume <= 0.01) return;
+        Initialize();
+        try
+        {
+            double finalPan = _enableSpatialAudio ? Math.Clamp(pan, -0.95, 0.95) : 0.0;
+            // Alternating the two players lets a step start while the previous one still rings.
+            var player = _nextFootstepOnSecondPlayer ? _footstepPlayer2 : _footstepPlayer1;
+            _nextFootstepOnSecondPlayer = !_nextFootstepOnSecondPlayer;
+            if (player != null)
+            {
+                player.Balance = finalPan;
+                player.Volume = (_isMuted ? 0.0 : _volume) * 0.75;
+                player.Position = TimeSpan.Zero;
+                player.Play();
+            }
+            else
+            {
+                _footstepFallback?.Play();
+            }
+        }
+        catch
+        {
+            BestEffort.Run(() => _footstepFallback?.Play(), "play the fallback footstep sound");
+        }
     }
 
     public void PlayClickReaction(double pan = 0)
     {
         // Near-silent volumes skip playback and initialization entirely.
-        if (_isMuted || _volume <= 0.01) return;
+        if (!_enableVoiceReaction || _isMuted || _volume <= 0.01) return;
         Initialize();
 
         try
@@ -305,20 +331,66 @@ public class SoundEffectManager
                     _customVoicePlayer.Position = TimeSpan.Zero;
                     _customVoicePlayer.Play();
                 }
+                return;
             }
         }
         catch (Exception ex)
         {
             AppLog.Warn("Could not play the custom voice line", ex);
+            return;
+        }
+
+        // Without custom voice lines the generated reaction sound of the chosen style plays.
+        try
+        {
+            double finalPan = _enableSpatialAudio ? Math.Clamp(pan, -0.95, 0.95) : 0.0;
+            if (_clickReactionPlayer != null)
+            {
+                _clickReactionPlayer.Balance = finalPan;
+                _clickReactionPlayer.Volume = _isMuted ? 0.0 : _volume;
+                _clickReactionPlayer.Position = TimeSpan.Zero;
+                _clickReactionPlayer.Play();
+            }
+            else
+            {
+                _clickFallback?.Play();
+            }
+        }
+        catch
+        {
+            BestEffort.Run(() => _clickFallback?.Play(), "play the fallback click sound");
         }
     }
 
     public void PlayCelebrationFanfare(double pan = 0)
     {
+        if (_isMuted || _volume <= 0.01) return;
+        Initialize();
+        try
+        {
+            double finalPan = _enableSpatialAudio ? Math.Clamp(pan, -0.95, 0.95) : 0.0;
+            if (_celebrationPlayer != null)
+            {
+                _celebrationPlayer.Balance = finalPan;
+                _celebrationPlayer.Volume = _isMuted ? 0.0 : _volume;
+                _celebrationPlayer.Position = TimeSpan.Zero;
+                _celebrationPlayer.Play();
+            }
+            else
+            {
+                _celebrationFallback?.Play();
+            }
+        }
+        catch
+        {
+            BestEffort.Run(() => _celebrationFallback?.Play(), "play the fallback celebration sound");
+        }
     }
 
     public void PlaySpawnGreeting(double pan = 0)
     {
+        if (!_enableSpawnGreeting) return;
+        PlayCelebrationFanfare(pan);
     }
 
     public void PlayVoiceLinePreview(VoiceLineItem item)
