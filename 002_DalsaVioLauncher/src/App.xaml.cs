@@ -184,6 +184,7 @@ namespace DalsaVio.Launcher
                 while (!string.IsNullOrEmpty(current))
                 {
                     var candidate = System.IO.Path.Combine(current, "DalsaVio.Studio", "DalsaVio.Studio.csproj");
+                    if (!File.Exists(candidate)) candidate = System.IO.Path.Combine(current, "stubs", "DalsaVio.Studio", "DalsaVio.Studio.csproj");
                     if (File.Exists(candidate))
                     {
                         webProject = candidate;
