@@ -112,6 +112,7 @@ public class HeroPack : INotifyPropertyChanged
                 _scheduleMode = value;
                 OnPropertyChanged(nameof(ScheduleMode));
                 OnPropertyChanged(nameof(ScheduleDescription));
+                OnPropertyChanged(nameof(ScheduleBadge));
                 OnPropertyChanged(nameof(StatusDescription));
             }
         }
@@ -129,6 +130,7 @@ public class HeroPack : INotifyPropertyChanged
             _intervalMinutes = Math.Max(1, value);
             OnPropertyChanged(nameof(IntervalMinutes));
             OnPropertyChanged(nameof(ScheduleDescription));
+            OnPropertyChanged(nameof(ScheduleBadge));
         }
     }
 
@@ -162,6 +164,7 @@ public class HeroPack : INotifyPropertyChanged
             _startHour = Math.Clamp(value, 0, 23);
             OnPropertyChanged(nameof(StartHour));
             OnPropertyChanged(nameof(ScheduleDescription));
+            OnPropertyChanged(nameof(ScheduleBadge));
         }
     }
 
@@ -174,6 +177,7 @@ public class HeroPack : INotifyPropertyChanged
             _endHour = Math.Clamp(value, 0, 23);
             OnPropertyChanged(nameof(EndHour));
             OnPropertyChanged(nameof(ScheduleDescription));
+            OnPropertyChanged(nameof(ScheduleBadge));
         }
     }
 
