@@ -283,28 +283,10 @@ public class SoundEffectManager
     {
         if (!_enableFootsteps || _isMuted || _volume <= 0.01) return;
         Initialize();
-        try
-        {
-            double finalPan = _enableSpatialAudio ? Math.Clamp(pan, -0.95, 0.95) : 0.0;
-            // Alternating the two players lets a step start while the previous one still rings.
-            var player = _nextFootstepOnSecondPlayer ? _footstepPlayer2 : _footstepPlayer1;
-            _nextFootstepOnSecondPlayer = !_nextFootstepOnSecondPlayer;
-            if (player != null)
-            {
-                player.Balance = finalPan;
-                player.Volume = (_isMuted ? 0.0 : _volume) * 0.75;
-                player.Position = TimeSpan.Zero;
-                player.Play();
-            }
-            else
-            {
-                _footstepFallback?.Play();
-            }
-        }
-        catch
-        {
-            BestEffort.Run(() => _footstepFallback?.Play(), "play the fallback footstep sound");
-        }
+        // Alternating the two players lets a step start while the previous one still rings.
+        var player = _nextFootstepOnSecondPlayer ? _footstepPlayer2 : _footstepPlayer1;
+        _nextFootstepOnSecondPlayer = !_nextFootstepOnSecondPlayer;
+        PlayEffect(player, _footstepFallback, pan, 0.75, "footstep");
     }
 
     public void PlayClickReaction(double pan = 0)
@@ -341,49 +323,40 @@ public class SoundEffectManager
         }
 
         // Without custom voice lines the generated reaction sound of the chosen style plays.
-        try
-        {
-            double finalPan = _enableSpatialAudio ? Math.Clamp(pan, -0.95, 0.95) : 0.0;
-            if (_clickReactionPlayer != null)
-            {
-                _clickReactionPlayer.Balance = finalPan;
-                _clickReactionPlayer.Volume = _isMuted ? 0.0 : _volume;
-                _clickReactionPlayer.Position = TimeSpan.Zero;
-                _clickReactionPlayer.Play();
-            }
-            else
-            {
-                _clickFallback?.Play();
-            }
-        }
-        catch
-        {
-            BestEffort.Run(() => _clickFallback?.Play(), "play the fallback click sound");
-        }
+        PlayEffect(_clickReactionPlayer, _clickFallback, pan, 1.0, "click");
     }
 
     public void PlayCelebrationFanfare(double pan = 0)
     {
         if (_isMuted || _volume <= 0.01) return;
         Initialize();
+        PlayEffect(_celebrationPlayer, _celebrationFallback, pan, 1.0, "celebration");
+    }
+
+    /// <summary>
+    /// Plays a generated effect as PlayDropLanding does: pan clamped while spatial audio is on,
+    /// the player rewound and played at its share of the volume, and the baked-in fallback when
+    /// there is no player or it throws.
+    /// </summary>
+    private void PlayEffect(MediaPlayer? player, SoundPlayer? fallback, double pan, double volumeShare, string what)
+    {
         try
         {
-            double finalPan = _enableSpatialAudio ? Math.Clamp(pan, -0.95, 0.95) : 0.0;
-            if (_celebrationPlayer != null)
+            if (player != null)
             {
-                _celebrationPlayer.Balance = finalPan;
-                _celebrationPlayer.Volume = _isMuted ? 0.0 : _volume;
-                _celebrationPlayer.Position = TimeSpan.Zero;
-                _celebrationPlayer.Play();
+                player.Balance = _enableSpatialAudio ? Math.Clamp(pan, -0.95, 0.95) : 0.0;
+                player.Volume = (_isMuted ? 0.0 : _volume) * volumeShare;
+                player.Position = TimeSpan.Zero;
+                player.Play();
             }
             else
             {
-                _celebrationFallback?.Play();
+                fallback?.Play();
             }
         }
         catch
         {
-            BestEffort.Run(() => _celebrationFallback?.Play(), "play the fallback celebration sound");
+            BestEffort.Run(() => fallback?.Play(), $"play the fallback {what} sound");
         }
     }
 
