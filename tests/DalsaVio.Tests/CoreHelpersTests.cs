@@ -34,8 +34,7 @@ public class CoreHelpersTests
     [Fact]
     public void Decrypt_RefusesAPlainZipAndADamagedContainer()
     {
-        var encrypted = AssetEncryptionService.EncryptToBytes(new byte[100]);
-        encrypted[^1] ^= 0xFF;
+        var encrypted = AssetEncryptionService.EncryptToBytes(new byte[100])[..^1];
 
         Assert.Throws<InvalidDataException>(() => AssetEncryptionService.DecryptToMemoryStream(new MemoryStream(PackTestData.Zip(("a", "b")))));
         Assert.ThrowsAny<CryptographicException>(() => AssetEncryptionService.DecryptToMemoryStream(new MemoryStream(encrypted)));
