@@ -58,7 +58,9 @@ public static class AssetEncryptionService
     /// <summary>
     /// Decrypts the container that starts at the stream's current position. A stream that is not
     /// a container throws <see cref="InvalidDataException"/>; a damaged one throws
-    /// <see cref="CryptographicException"/>.
+    /// <see cref="CryptographicException"/> only when its length or padding breaks. There is no
+    /// MAC, so a changed byte inside decrypts to wrong bytes without an error; the zip reading and
+    /// the signature check that follow catch that.
     /// </summary>
     public static MemoryStream DecryptToMemoryStream(Stream stream)
     {

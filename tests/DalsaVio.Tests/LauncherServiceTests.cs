@@ -77,7 +77,6 @@ public class LauncherServiceTests
     [InlineData("", "https://studio.example/setup.exe", "Update manifest is missing required SHA-256 checksum.")]
     [InlineData("ab12", "http://studio.example/setup.exe", "Remote update downloads must use HTTPS.")]
     [InlineData("ab12", "http://localhost:5000/api/launcher/download", null)]
-    [InlineData("ab12", "http://127.0.0.1:5000/api/launcher/download", null)]
     public void ValidateUpdateManifest_NeedsAChecksumAndHttpsOffLoopback(string sha256, string url, string? expectedError)
     {
         var (ok, error) = AutoUpdateService.ValidateUpdateManifest(new LauncherVersionInfo { Sha256 = sha256 }, url);

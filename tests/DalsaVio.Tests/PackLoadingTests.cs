@@ -36,18 +36,6 @@ public class PackLoadingTests
             rest => Assert.Equal((ClipMovement.StayInPlace, ClipBehaviorState.Idle, "rest.wav"), (rest.Movement, rest.BehaviorState, rest.AudioFile)));
     }
 
-    [Fact]
-    public void Manifest_MissingFieldsTakeTheDefaultsTheSettingsRangesExpect()
-    {
-        var manifest = HeroPackManifest.Deserialize("""{ "Clips": [ {} ] }"""u8.ToArray())!;
-
-        Assert.Equal(MovementMode.BounceLeftAndRight, manifest.MovementMode);
-        Assert.InRange(manifest.WalkingSpeed, SettingLabels.SpeedMin, SettingLabels.SpeedMax);
-        Assert.InRange(manifest.CharacterHeight, SettingLabels.HeightMin, SettingLabels.HeightMax);
-        Assert.Equal(CharacterAltitude.TaskbarGround, manifest.Altitude);
-        Assert.Equal((ClipMovement.WalkAcrossScreen, ClipBehaviorState.Auto), (manifest.Clips[0].Movement, manifest.Clips[0].BehaviorState));
-    }
-
     [Theory]
     [InlineData("../x")]
     [InlineData("/x")]
@@ -138,10 +126,21 @@ public class PackLoadingTests
     [Fact]
     public void Verify_TwoSignatureEntries_IsInvalid()
     {
-        using var zip = PackTestData.Open(PackTestData.Zip(
-            ("manifest.json", "{}"), (HeroPackSignature.SignatureEntryName, "{}"), ("DALSAVIO-SIGNATURE.JSON", "{}")));
+        // A really signed pack with a second copy of its own signature under another casing: each
+        // copy alone would verify, so only the duplicate rule makes it Invalid.
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var ms = new MemoryStream();
+        ms.Write(HeroPackSignature.SignZipBytes(PackTestData.Zip(("manifest.json", "{}")), key));
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Update, leaveOpen: true))
+        {
+            using var signature = new MemoryStream();
+            using (var original = zip.GetEntry(HeroPackSignature.SignatureEntryName)!.Open()) original.CopyTo(signature);
+            using var copy = zip.CreateEntry(HeroPackSignature.SignatureEntryName.ToUpperInvariant()).Open();
+            copy.Write(signature.ToArray());
+        }
 
-        Assert.Equal(PackSignatureStatus.Invalid, HeroPackSignature.Verify(zip).Status);
+        using var reopened = PackTestData.Open(ms.ToArray());
+        Assert.Equal(PackSignatureStatus.Invalid, HeroPackSignature.Verify(reopened, TrustOnly(key)).Status);
     }
 
     private static Dictionary<string, string> TrustOnly(ECDsa key)

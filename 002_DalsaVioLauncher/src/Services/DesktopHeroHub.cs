@@ -1103,6 +1103,7 @@ public class DesktopHeroHub
                     {
                         syncingFromOverlay = false;
                     }
+                    SaveUserPreferences();
                 }
             };
 

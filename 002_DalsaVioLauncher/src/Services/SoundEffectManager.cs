@@ -109,6 +109,7 @@ public class SoundEffectManager
 
     private MediaPlayer? _footstepPlayer1;
     private MediaPlayer? _footstepPlayer2;
+    private bool _nextFootstepOnSecondPlayer;
     private MediaPlayer? _clickReactionPlayer;
     private MediaPlayer? _celebrationPlayer;
     private MediaPlayer? _dropLandingPlayer;
@@ -276,8 +277,6 @@ public class SoundEffectManager
             AppLog.Warn("Could not rebuild the fallback sound effects", ex);
         }
     }
-
-    private bool _nextFootstepOnSecondPlayer;
 
     public void PlayFootstep(double pan = 0)
     {

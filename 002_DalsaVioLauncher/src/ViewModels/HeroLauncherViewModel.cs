@@ -43,7 +43,7 @@ public class HeroLauncherViewModel : INotifyPropertyChanged
 
     /// <summary>
     /// The hub outlives the window. Only one launcher window is open at a time, so a new view
-    /// model takes the roster subscription over from the closed window's one, which would
+    /// model takes the roster and mute subscriptions over from the closed window's one, which would
     /// otherwise keep moving the selection flags.
     /// </summary>
     private static HeroLauncherViewModel? _attached;
@@ -72,6 +72,7 @@ public class HeroLauncherViewModel : INotifyPropertyChanged
         _attached?.Detach();
         _attached = this;
         Hub.OnRosterChanged += OnRosterChanged;
+        Sound.OnMuteChanged += OnMuteChanged;
         // The roster may have filled before the window opened.
         OnRosterChanged();
     }
@@ -126,8 +127,14 @@ public class HeroLauncherViewModel : INotifyPropertyChanged
     private void Detach()
     {
         Hub.OnRosterChanged -= OnRosterChanged;
+        Sound.OnMuteChanged -= OnMuteChanged;
         SelectedPack = null;
     }
+
+    /// <summary>
+    /// Mute is also toggled from an overlay's menu, so the check box follows the sound manager.
+    /// </summary>
+    private void OnMuteChanged(bool isMuted) => OnPropertyChanged(nameof(IsMuted));
 
     private void OnSelectedPackPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
@@ -305,12 +312,12 @@ public class HeroLauncherViewModel : INotifyPropertyChanged
 
     /// <summary>
     /// The hub saves its settings itself when the mute flag changes (it listens to OnMuteChanged),
-    /// so saving here as well would write the file twice.
+    /// so saving here as well would write the file twice. The change is raised by OnMuteChanged.
     /// </summary>
     public bool IsMuted
     {
         get => Sound.IsMuted;
-        set { Sound.IsMuted = value; OnPropertyChanged(); }
+        set => Sound.IsMuted = value;
     }
 
     /// <summary>
