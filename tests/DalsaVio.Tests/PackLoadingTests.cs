@@ -96,16 +96,14 @@ public class PackLoadingTests
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var signed = HeroPackSignature.SignZipBytes(PackTestData.Zip(("manifest.json", "{}")), key);
-        using var tampered = new MemoryStream();
-        tampered.Write(signed);
-        using (var zip = new ZipArchive(tampered, ZipArchiveMode.Update, leaveOpen: true))
+        var tampered = PackTestData.Edit(signed, zip =>
         {
             zip.GetEntry("manifest.json")!.Delete();
             using var writer = new StreamWriter(zip.CreateEntry("manifest.json").Open());
             writer.Write("""{ "CharacterName": "Other" }""");
-        }
+        });
 
-        using var reopened = PackTestData.Open(tampered.ToArray());
+        using var reopened = PackTestData.Open(tampered);
         var result = HeroPackSignature.Verify(reopened, TrustOnly(key));
 
         Assert.Equal(PackSignatureStatus.Invalid, result.Status);
@@ -129,17 +127,15 @@ public class PackLoadingTests
         // A really signed pack with a second copy of its own signature under another casing: each
         // copy alone would verify, so only the duplicate rule makes it Invalid.
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var ms = new MemoryStream();
-        ms.Write(HeroPackSignature.SignZipBytes(PackTestData.Zip(("manifest.json", "{}")), key));
-        using (var zip = new ZipArchive(ms, ZipArchiveMode.Update, leaveOpen: true))
+        var signed = HeroPackSignature.SignZipBytes(PackTestData.Zip(("manifest.json", "{}")), key);
+        var doubled = PackTestData.Edit(signed, zip =>
         {
-            using var signature = new MemoryStream();
-            using (var original = zip.GetEntry(HeroPackSignature.SignatureEntryName)!.Open()) original.CopyTo(signature);
+            using var original = zip.GetEntry(HeroPackSignature.SignatureEntryName)!.Open();
             using var copy = zip.CreateEntry(HeroPackSignature.SignatureEntryName.ToUpperInvariant()).Open();
-            copy.Write(signature.ToArray());
-        }
+            original.CopyTo(copy);
+        });
 
-        using var reopened = PackTestData.Open(ms.ToArray());
+        using var reopened = PackTestData.Open(doubled);
         Assert.Equal(PackSignatureStatus.Invalid, HeroPackSignature.Verify(reopened, TrustOnly(key)).Status);
     }
 

@@ -38,4 +38,13 @@ internal static class PackTestData
     }
 
     public static ZipArchive Open(byte[] zipBytes) => new(new MemoryStream(zipBytes), ZipArchiveMode.Read);
+
+    /// <summary>Edits a copy of the archive, as an attacker would edit a pack after signing.</summary>
+    public static byte[] Edit(byte[] zipBytes, Action<ZipArchive> edit)
+    {
+        using var ms = new MemoryStream();
+        ms.Write(zipBytes);
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Update, leaveOpen: true)) edit(zip);
+        return ms.ToArray();
+    }
 }
