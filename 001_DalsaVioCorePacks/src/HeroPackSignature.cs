@@ -278,6 +278,14 @@ namespace DalsaVio.Core.Packs
                     continue;
                 }
 
+                // The listing separates paths and hashes with line breaks, so a path holding one
+                // could stand for other entries' lines; such a name is refused.
+                if (path.Contains('\n'))
+                {
+                    error = "The pack contains a file name with a line break.";
+                    return Array.Empty<byte>();
+                }
+
                 // Duplicates are found case-insensitively so two entries that would extract to the
                 // same file on a case-insensitive disk cannot differ in content.
                 if (!seen.Add(path))
@@ -314,8 +322,7 @@ namespace DalsaVio.Core.Packs
             // archive, so rewriting an archive keeps the signature valid.
             foreach (var (digestPath, digestHash) in digests.OrderBy(d => d.Path, StringComparer.Ordinal))
             {
-                // A path containing '\n' could shift lines in the listing; the path and hash are
-                // written as separate lines.
+                // Paths hold no '\n' (refused above), so each path and hash line stays in its place.
                 builder.Append(digestPath).Append('\n').Append(digestHash).Append('\n');
             }
 

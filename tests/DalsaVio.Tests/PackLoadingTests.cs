@@ -111,6 +111,16 @@ public class PackLoadingTests
     }
 
     [Fact]
+    public void SignZipBytes_RefusesAFileNameWithALineBreak()
+    {
+        // Paths and hashes are lines of the signed listing, so such a name could stand for others.
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+
+        Assert.Throws<InvalidDataException>(() => HeroPackSignature.SignZipBytes(
+            PackTestData.Zip(("manifest.json", "{}"), ("walk\nframe_0001.png", "png")), key));
+    }
+
+    [Fact]
     public void Verify_UnsignedPack_IsUnsignedAndStillLoadable()
     {
         using var zip = PackTestData.Open(PackTestData.Zip(("manifest.json", "{}")));
