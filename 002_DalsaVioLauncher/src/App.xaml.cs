@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.IO.Pipes;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
@@ -89,8 +90,53 @@ namespace DalsaVio.Launcher
                     }
                 }
             }, ct);
+            _ = ListenForForwardedPacksAsync(ct);
 
             return true;
+        }
+
+        /// <summary>
+        /// Carries the pack path from a second launcher started with a pack to the running one,
+        /// which imports it. The session id keeps it to the session, like the "Local\" names.
+        /// </summary>
+        private static readonly string ImportPipeName = $"DalsaVioLauncher_Import_{Process.GetCurrentProcess().SessionId}";
+
+        private async Task ListenForForwardedPacksAsync(CancellationToken ct)
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                try
+                {
+                    await using var pipe = new NamedPipeServerStream(ImportPipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+                    await pipe.WaitForConnectionAsync(ct);
+                    var packPath = await new StreamReader(pipe).ReadLineAsync(ct);
+                    if (!string.IsNullOrWhiteSpace(packPath))
+                        _ = Dispatcher.InvokeAsync(() => DesktopHeroHub.Instance.ImportPackAsync(packPath));
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
+                catch (IOException ex)
+                {
+                    AppLog.Warn("Could not receive a pack from another launcher", ex);
+                }
+            }
+        }
+
+        private static void ForwardPackToRunningLauncher(string packPath)
+        {
+            try
+            {
+                using var pipe = new NamedPipeClientStream(".", ImportPipeName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
+                pipe.Connect(5000);
+                using var writer = new StreamWriter(pipe);
+                writer.WriteLine(Path.GetFullPath(packPath));
+            }
+            catch (Exception ex) when (ex is IOException or TimeoutException or UnauthorizedAccessException)
+            {
+                AppLog.Warn($"Could not hand {packPath} to the running launcher", ex);
+            }
         }
 
         /// <summary>
@@ -198,10 +244,11 @@ namespace DalsaVio.Launcher
                 if (webProject != null)
                 {
                     var psi = new ProcessStartInfo { FileName = "dotnet", Arguments = $"run --project \"{webProject}\" --urls=\"{webUrl}\"", UseShellExecute = false };
-                    // Blocks on the dotnet run process. When no project is found, the method
-                    // returns with the app still running and no window shown.
+                    // Blocks on the dotnet run process; the app ends when it does, or at once when
+                    // no project is found, since this mode opens no window.
                     Process.Start(psi)?.WaitForExit();
                 }
+                Shutdown(0);
                 return;
             }
 
@@ -236,8 +283,8 @@ namespace DalsaVio.Launcher
 
                     // The archive is not wrapped in using: on success the runner takes ownership
                     // of both the archive and its stream and disposes them in CleanupResources. If
-                    // the manifest is missing or has no clips, the code falls through to the
-                    // bundle and launcher paths.
+                    // the manifest is missing or has no clips, both are released and the code
+                    // falls through to the bundle and launcher paths.
                     var embeddedZip = new ZipArchive(workingZipStream, ZipArchiveMode.Read);
 
                     var manifestEntry = embeddedZip.GetEntry("manifest.json");
@@ -253,6 +300,7 @@ namespace DalsaVio.Launcher
                             return;
                         }
                     }
+                    embeddedZip.Dispose();
                 }
 
                 var bundleDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bundle");
@@ -276,16 +324,20 @@ namespace DalsaVio.Launcher
                     return;
                 }
 
+                // Arguments ending in "bundle.zip" are excluded so an exported runner bundle is
+                // never imported as a pack.
+                bool opensPack = e.Args.Length > 0 && (e.Args[0].EndsWith(".hero", StringComparison.OrdinalIgnoreCase) || (e.Args[0].EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && !e.Args[0].EndsWith("bundle.zip", StringComparison.OrdinalIgnoreCase)));
+
                 // Owns the process-wide single-instance lock; other modes launch concurrently.
                 if (!AcquireSingleLauncherInstance())
                 {
+                    // The running launcher imports the pack this process was started with.
+                    if (opensPack) ForwardPackToRunningLauncher(e.Args[0]);
                     Shutdown(0);
                     return;
                 }
 
-                // Arguments ending in "bundle.zip" are excluded so an exported runner bundle is
-                // never imported as a pack.
-                if (e.Args.Length > 0 && (e.Args[0].EndsWith(".hero", StringComparison.OrdinalIgnoreCase) || (e.Args[0].EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && !e.Args[0].EndsWith("bundle.zip", StringComparison.OrdinalIgnoreCase))))
+                if (opensPack)
                 {
                     DesktopHeroHub.Instance.Initialize(hideToTray: true);
                     await DesktopHeroHub.Instance.ImportPackAsync(e.Args[0]);

@@ -97,4 +97,28 @@ public class LauncherServiceTests
         Assert.False(AutoUpdateService.EvaluateInstallerTrust(unsigned, [new TrustedPublisher("DalsaVio", null)], new Uri("https://studio.example/setup.exe"), false).Ok);
         Assert.True(AutoUpdateService.EvaluateInstallerTrust(signed, [new TrustedPublisher("DalsaVio", null)], new Uri("https://studio.example/setup.exe"), false).Ok);
     }
+
+    [Fact]
+    public void NewSession_LeavesTheFolderOfARunningSessionAlone()
+    {
+        // A stale export stage is removed last, so once it is gone a session's cleanup is done.
+        string StaleStage()
+        {
+            var stage = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "DalsaVio", $"export_stage_{Guid.NewGuid():N}")).FullName;
+            Directory.SetLastWriteTimeUtc(stage, DateTime.UtcNow.AddDays(-2));
+            return stage;
+        }
+
+        var first = StaleStage();
+        using var running = new TempDirectoryManager();
+        Assert.True(SpinWait.SpinUntil(() => !Directory.Exists(first), TimeSpan.FromSeconds(10)));
+        // Running for two days without writing straight into its folder.
+        Directory.SetLastWriteTimeUtc(running.SessionRoot, DateTime.UtcNow.AddDays(-2));
+
+        var second = StaleStage();
+        using var next = new TempDirectoryManager();
+        Assert.True(SpinWait.SpinUntil(() => !Directory.Exists(second), TimeSpan.FromSeconds(10)));
+
+        Assert.True(Directory.Exists(running.SessionRoot));
+    }
 }

@@ -94,9 +94,10 @@ public class AnimationFrame
 
         if (_alphaGrid != null)
         {
-            // Scaling by 63 maps 1.0 to the last cell, so 0.5 lands on cell 31.
-            int pixelX = Math.Clamp((int)(normX * (AlphaGridWidth - 1)), 0, AlphaGridWidth - 1);
-            int pixelY = Math.Clamp((int)(normY * (AlphaGridHeight - 1)), 0, AlphaGridHeight - 1);
+            // Each of the 64 cells covers 1/64 of the frame, so 0.5 lands on cell 32 and 0.99 on
+            // 63; the clamp keeps 1.0 on the last cell.
+            int pixelX = Math.Clamp((int)(normX * AlphaGridWidth), 0, AlphaGridWidth - 1);
+            int pixelY = Math.Clamp((int)(normY * AlphaGridHeight), 0, AlphaGridHeight - 1);
             // Alpha of 20 or less counts as see-through, so faint shadows and edge halos don't
             // catch clicks.
             return _alphaGrid[(pixelY * AlphaGridWidth) + pixelX] > 20;

@@ -49,7 +49,7 @@ public class CharacterClip : INotifyPropertyChanged
     public bool HasAlphaChannel
     {
         get => _hasAlphaChannel;
-        set { if (SetField(ref _hasAlphaChannel, value)) OnPropertyChanged(nameof(IsNativeAlpha)); }
+        set { if (SetField(ref _hasAlphaChannel, value)) { OnPropertyChanged(nameof(IsNativeAlpha)); OnPropertyChanged(nameof(NeedsChromaSliders)); } }
     }
     
     public bool HasAudioTrack
@@ -65,8 +65,7 @@ public class CharacterClip : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// A source with its own alpha counts as native whatever BackgroundMode says. Setting
-    /// HasAlphaChannel alone does not notify NeedsChromaSliders.
+    /// A source with its own alpha counts as native whatever BackgroundMode says.
     /// </summary>
     public bool IsNativeAlpha => HasAlphaChannel || BackgroundMode == BackgroundMode.TransparentAlpha;
     public bool IsAiMatting => BackgroundMode == BackgroundMode.AiMatting;

@@ -288,9 +288,11 @@ public partial class AnimationSequence
         }
 
         // The list is built without the lock and swapped in under it, so readers never see a
-        // partly built sequence.
+        // partly built sequence. Frames decoded from the old slots while the archive was read are
+        // dropped with them.
         lock (_lock)
         {
+            ClearDecodedCacheLocked();
             _slots.Clear();
             _slots.AddRange(tempSlots);
             _stateRanges.Clear();
@@ -309,7 +311,7 @@ public partial class AnimationSequence
                 if (token.IsCancellationRequested) break;
                 EnsureDecoded(i);
             }
-        }, token);
+        });
 
         // A cancellation here returns 0 even though the new slots are already installed.
         if (token.IsCancellationRequested) return 0;
@@ -328,6 +330,7 @@ public partial class AnimationSequence
         _loadCts?.Cancel();
         _loadCts?.Dispose();
         _loadCts = new CancellationTokenSource();
+        var token = _loadCts.Token;
 
         var clipsList = orderedClips.ToList();
         progress?.Report((0.0, "Preparing animation frames..."));
@@ -413,10 +416,13 @@ public partial class AnimationSequence
             }
         }
 
+        // A Clear or a newer build cancels this one; its slots are then not installed and 0 is
+        // returned, as the archive build does.
+        if (token.IsCancellationRequested) return 0;
+
         lock (_lock)
         {
-            // Unlike the archive build, this one clears the cache only when the new slots are
-            // installed.
+            // Unlike the archive build, this one does not also clear the cache before it starts.
             ClearDecodedCacheLocked();
             _slots.Clear();
             _slots.AddRange(tempSlots);

@@ -598,8 +598,9 @@ public class DesktopHeroHub
                 Signature = verification
             };
         }
-        catch
+        catch (Exception ex)
         {
+            AppLog.Warn($"Could not load hero pack '{filePath}'", ex);
             return null;
         }
     }
@@ -632,8 +633,9 @@ public class DesktopHeroHub
                 Thumbnail = previewFrames.FirstOrDefault()
             };
         }
-        catch
+        catch (Exception ex)
         {
+            AppLog.Warn($"Could not load hero pack folder '{dirPath}'", ex);
             return null;
         }
     }
@@ -1131,6 +1133,9 @@ public class DesktopHeroHub
         }
         catch (Exception ex)
         {
+            // The scheduler leaves a hero that failed to spawn alone until the user starts it
+            // again, so a broken pack shows one error box instead of one every tick.
+            pack.UserManuallyDismissed = true;
             System.Windows.MessageBox.Show($"Failed to spawn hero '{pack.Name}':\n{ex.Message}", "Hero Spawner Error", MessageBoxButton.OK, MessageBoxImage.Warning);
             return null;
         }

@@ -262,8 +262,6 @@ public class SoundEffectManager
             if (_whooshPlayer != null) _whooshPlayer.Volume = v;
             if (_customVoicePlayer != null) _customVoicePlayer.Volume = v;
 
-            // Only the footstep and click fallbacks are rebuilt; celebration, drop and whoosh
-            // fallbacks keep the loudness they had at Initialize.
             var footstepStream = PcmWavGenerator.GenerateFootstepWav(v);
             _footstepFallback = new SoundPlayer(new MemoryStream(footstepStream));
             _footstepFallback.LoadAsync();
@@ -271,6 +269,13 @@ public class SoundEffectManager
             var pokeStream = PcmWavGenerator.GeneratePokeVoiceWav(v, _reactionStyle);
             _clickFallback = new SoundPlayer(new MemoryStream(pokeStream));
             _clickFallback.LoadAsync();
+
+            _celebrationFallback = new SoundPlayer(new MemoryStream(PcmWavGenerator.GenerateCelebrationFanfareWav(v)));
+            _celebrationFallback.LoadAsync();
+            _dropFallback = new SoundPlayer(new MemoryStream(PcmWavGenerator.GenerateDropLandingWav(v)));
+            _dropFallback.LoadAsync();
+            _whooshFallback = new SoundPlayer(new MemoryStream(PcmWavGenerator.GenerateWhooshWav(v)));
+            _whooshFallback.LoadAsync();
         }
         catch (Exception ex)
         {

@@ -17,6 +17,13 @@ public class TempDirectoryManager : IDisposable
 
     private bool _disposed;
 
+    /// <summary>
+    /// Held open without sharing for the whole session, so another instance can tell a running
+    /// session's folder from an abandoned one however long ago the folder was written.
+    /// </summary>
+    private const string LockFileName = "session.lock";
+    private readonly FileStream? _sessionLock;
+
     public TempDirectoryManager()
     {
         var baseTemp = Path.Combine(Path.GetTempPath(), "DalsaVio");
@@ -28,6 +35,7 @@ public class TempDirectoryManager : IDisposable
         {
             if (!Directory.Exists(_sessionRoot))
                 Directory.CreateDirectory(_sessionRoot);
+            _sessionLock = new FileStream(Path.Combine(_sessionRoot, LockFileName), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.DeleteOnClose);
         }
         catch (Exception)
         {
@@ -39,7 +47,8 @@ public class TempDirectoryManager : IDisposable
         AppDomain.CurrentDomain.UnhandledException += (s, e) => CleanUp();
 
         // Stale-folder cleanup runs in the background so startup is not delayed. Only folders not
-        // written for more than 24 hours are removed, which leaves other running sessions alone.
+        // written for more than 24 hours are removed, and a session folder only when no running
+        // instance holds its lock file.
         _ = System.Threading.Tasks.Task.Run(() => CleanupOldSessions(baseTemp));
     }
 
@@ -53,7 +62,7 @@ public class TempDirectoryManager : IDisposable
             // being removed.
             foreach (var dir in Directory.GetDirectories(baseTemp, "*session_*"))
             {
-                if (now - Directory.GetLastWriteTimeUtc(dir) > TimeSpan.FromHours(24))
+                if (now - Directory.GetLastWriteTimeUtc(dir) > TimeSpan.FromHours(24) && !IsHeldByRunningSession(dir))
                     BestEffort.DeleteDirectory(dir); // kilitli kalan yarım çıktı tüm temizliği durdurmasın
             }
 
@@ -66,6 +75,20 @@ public class TempDirectoryManager : IDisposable
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             AppLog.Warn("Could not clean up old temporary folders", ex);
+        }
+    }
+
+    private static bool IsHeldByRunningSession(string sessionDir)
+    {
+        try
+        {
+            using var probe = new FileStream(Path.Combine(sessionDir, LockFileName), FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            return false;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // A folder with no lock file was left by an instance that is no longer running.
+            return ex is not FileNotFoundException;
         }
     }
 
@@ -87,6 +110,8 @@ public class TempDirectoryManager : IDisposable
 
         try
         {
+            // The lock file goes first (it deletes itself on close), or it would keep the folder.
+            _sessionLock?.Dispose();
             if (Directory.Exists(_sessionRoot))
             {
                 // Recursive delete removes the sfx files and any subdirectories; a file still held
