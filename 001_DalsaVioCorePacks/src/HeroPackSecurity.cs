@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 namespace DalsaVio.Core.Packs
 {
     /// <summary>
-    /// Hardening limits and validation helpers for loading .hpack archives.
+    /// Hardening limits and validation helpers for loading .hero archives.
     /// Packs may come from untrusted sources; everything below exists so a malicious
     /// archive cannot escape the pack folder (zip slip), exhaust memory (zip bomb),
     /// or inject odd manifest values.

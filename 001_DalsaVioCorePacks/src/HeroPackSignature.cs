@@ -45,13 +45,13 @@ namespace DalsaVio.Core.Packs
     /// <summary>
     /// ECDSA signature over a pack's content digests.
     ///
-    /// Packing, inside two steps:
-    /// 1. Hash every file entry of the <c>.hpack</c> (skipping the signature itself and
+    /// Signing takes two steps:
+    /// 1. Hash every file entry of the <c>.hero</c> (skipping the signature itself and
     ///    empty directory entries) into a canonical listing.
     /// 2. Sign the canonical listing bytes with the publisher's P-256 key and write the
     ///    result to <c>dalsavio-signature.json</c>.
     ///
-    /// Unpacking runs the same computation and checks the signature against keys the
+    /// Verifying runs the same computation and checks the signature against keys the
     /// app already trusts, so whoever opens a pack can tell whether it was changed.
     /// </summary>
     public static class HeroPackSignature

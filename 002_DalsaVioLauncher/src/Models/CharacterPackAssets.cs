@@ -1,8 +1,7 @@
 namespace DalsaVio.Launcher.Models;
 
 /// <summary>
-/// This file sits under Core/Packs but declares the Launcher.Models namespace; anything using these
-/// enums must import that namespace.
+/// How a clip's background is taken out: by its own alpha, a keyed colour or AI matting.
 /// </summary>
 public enum BackgroundMode
 {

@@ -1053,7 +1053,7 @@ public class DesktopHeroHub
                 pack.EffectiveHeight,
                 pack.EffectiveAura,
                 pack.EffectiveAltitude,
-                0, // spawnHour
+                0, // appearanceIntervalMinutes
                 pack.ActiveDurationSeconds,
                 pack.Manifest.WalkOnceAndRest);
 

@@ -5,7 +5,7 @@ using System.Text;
 namespace DalsaVio.Launcher.Services;
 
 /// <summary>
-/// Uygulama içi ses efektlerini (SFX) premium, bozulmasız 16-bit PCM ve 22050Hz Mono dalga formu olarak matematiksel işleyen fabrika.
+/// Computes the app's sound effects (SFX) as clean 16-bit PCM, 22050 Hz mono waveforms.
 /// </summary>
 public static class PcmWavGenerator
 {
@@ -27,11 +27,11 @@ public static class PcmWavGenerator
         var v = Math.Clamp(volume, 0.0, 1.0);
         return style switch
         {
-            DalsaVio.Launcher.Models.ReactionAudioStyle.PleasantChime => GenerateDualChime(200, 22050, 523.25, 659.25, v), // Yumuşak Çift Çan (Önceki Temiz Varsayılan)
-            DalsaVio.Launcher.Models.ReactionAudioStyle.CartoonBoing => GenerateCartoonBoing(240, 22050, v),               // Komik Yaylı Metal Boing
-            DalsaVio.Launcher.Models.ReactionAudioStyle.SciFiSpark => GenerateSciFiSpark(140, 22050, v),                   // Futuristik Lazer İki-tonlu Elektrik
-            DalsaVio.Launcher.Models.ReactionAudioStyle.BattleTaiko => GenerateBattleTaiko(170, 22050, v),                // Derin Davul Vuruşu (Taiko)
-            _ => GenerateHeroicFanfare(240, 22050, v)                                                                     // Destansı Parlak Fanfare (Heroic)
+            DalsaVio.Launcher.Models.ReactionAudioStyle.PleasantChime => GenerateDualChime(200, 22050, 523.25, 659.25, v), // Soft double chime (the earlier default)
+            DalsaVio.Launcher.Models.ReactionAudioStyle.CartoonBoing => GenerateCartoonBoing(240, 22050, v),               // Comic springy boing
+            DalsaVio.Launcher.Models.ReactionAudioStyle.SciFiSpark => GenerateSciFiSpark(140, 22050, v),                   // Futuristic two-tone laser spark
+            DalsaVio.Launcher.Models.ReactionAudioStyle.BattleTaiko => GenerateBattleTaiko(170, 22050, v),                // Deep drum hit (taiko)
+            _ => GenerateHeroicFanfare(240, 22050, v)                                                                     // Bright heroic fanfare
         };
     }
 
@@ -114,7 +114,7 @@ public static class PcmWavGenerator
             double t = i / (double)numSamples;
             double env = Math.Sin(Math.PI * t) * (1.0 - t * 0.3);
             
-            double mod = Math.Sin(2 * Math.PI * 14.0 * t) * 65.0; // Hızlı Makaslı Modülasyon
+            double mod = Math.Sin(2 * Math.PI * 14.0 * t) * 65.0; // Fast wobble
             // Pitch rises from 220 Hz to 660 Hz over the clip with a ±65 Hz wobble at 14 cycles
             // per clip. The phase uses this instantaneous frequency times absolute time, so the
             // heard sweep is not exactly this range.
@@ -223,7 +223,7 @@ public static class PcmWavGenerator
         for (int i = 0; i < numSamples; i++)
         {
             double time = i / (double)numSamples;
-            // Ses dalgasının üst üste binmesini (crackling/clipping) önlemek için zarf (fade-in ve fade-out) Sinüsoid ile pürüzsüzleştirildi
+            // A sine envelope fades the noise in and out, so it starts and ends without crackling.
             double smoothEnv = Math.Sin(Math.PI * time);
             // Uniform noise in -1..1 scaled by 0.25 keeps the whoosh quiet compared with the tonal
             // effects.

@@ -10,7 +10,8 @@ using DalsaVio.Launcher.Models;
 namespace DalsaVio.Launcher.Services;
 
 /// <summary>
-/// Geçici dizine aktarılan bozulmasız Mono profesyonel WAV seslerini yöneten ses motoru.
+/// Plays the generated mono WAV effects, written to the session's temp folder, and the custom
+/// voice lines.
 /// </summary>
 public class SoundEffectManager
 {
@@ -155,7 +156,7 @@ public class SoundEffectManager
                 if (!File.Exists(landSfxPath)) File.WriteAllBytes(landSfxPath, PcmWavGenerator.GenerateDropLandingWav());
                 if (!File.Exists(whooshSfxPath)) File.WriteAllBytes(whooshSfxPath, PcmWavGenerator.GenerateWhooshWav());
 
-                // MediaPlayer (Stereo Panning / NAudio-free universal WPF sound support)
+                // MediaPlayer players, which can pan and set their own volume.
                 _footstepPlayer1 = CreateSfxPlayer(footstepSfxPath);
                 // Two players for the same file let consecutive footsteps overlap instead of
                 // restarting one another.
@@ -165,7 +166,7 @@ public class SoundEffectManager
                 _dropLandingPlayer = CreateSfxPlayer(landSfxPath);
                 _whooshPlayer = CreateSfxPlayer(whooshSfxPath);
 
-                // SoundPlayer (Mono Fallback)
+                // SoundPlayer fallbacks: mono, with the volume baked in.
                 var footstepStream = PcmWavGenerator.GenerateFootstepWav(_isMuted ? 0.0 : _volume);
                 _footstepFallback = new SoundPlayer(new MemoryStream(footstepStream));
                 _footstepFallback.LoadAsync();
@@ -195,7 +196,7 @@ public class SoundEffectManager
     }
 
     /// <summary>
-    /// Kullanıcı seçimi değişince hafızadaki tıklama sesi dosyasını anında yeniler.
+    /// Regenerates the click reaction sound as soon as the user picks another style.
     /// </summary>
     public void ReloadReactionSound()
     {
@@ -313,7 +314,7 @@ public class SoundEffectManager
                     if (_customVoicePlayer == null) _customVoicePlayer = new MediaPlayer();
                     _customVoicePlayer.Open(new Uri(line.FilePath, UriKind.Absolute));
                     _customVoicePlayer.Volume = _isMuted ? 0.0 : _volume;
-                    _customVoicePlayer.Balance = 0.0; // MP3/WAV seslerini merkezden 2D şeffaf biçimde oynat
+                    _customVoicePlayer.Balance = 0.0; // Voice lines play centred, without panning
                     _customVoicePlayer.Position = TimeSpan.Zero;
                     _customVoicePlayer.Play();
                 }

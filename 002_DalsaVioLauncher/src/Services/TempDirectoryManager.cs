@@ -5,7 +5,7 @@ using DalsaVio.Core;
 namespace DalsaVio.Launcher.Services;
 
 /// <summary>
-/// Yazılım kapatıldığında oluşturulan dizinlerin tamamı anında silinir.
+/// Gives each run its own temp folder and deletes everything in it when the app closes.
 /// </summary>
 public class TempDirectoryManager : IDisposable
 {
@@ -63,7 +63,7 @@ public class TempDirectoryManager : IDisposable
             foreach (var dir in Directory.GetDirectories(baseTemp, "*session_*"))
             {
                 if (now - Directory.GetLastWriteTimeUtc(dir) > TimeSpan.FromHours(24) && !IsHeldByRunningSession(dir))
-                    BestEffort.DeleteDirectory(dir); // kilitli kalan yarım çıktı tüm temizliği durdurmasın
+                    BestEffort.DeleteDirectory(dir); // a locked, half-written folder must not stop the cleanup
             }
 
             foreach (var dir in Directory.GetDirectories(baseTemp, "*export_stage_*"))
