@@ -128,7 +128,7 @@ public partial class AnimationSequence
         var token = _loadCts.Token;
         // The cache is cleared before validation. If the build fails or returns 0, the old slots
         // stay but their decoded frames are gone.
-        ClearDecodedCacheUnsafe();
+        ClearDecodedCache();
         HeroPackSecurity.ValidateArchive(zip);
         HeroPackSecurity.SanitizeManifest(manifest);
 
@@ -142,7 +142,7 @@ public partial class AnimationSequence
         var tempSlots = new List<FrameSlot>();
         var stateRanges = new Dictionary<ClipBehaviorState, (int Start, int End)>();
         double totalDeclaredDuration = 0.0;
-        long totalZrameMemory = 0; // Enforce memory limit
+        long totalFrameMemory = 0; // Enforce memory limit
 
         PrimarySoundtrackPath = null;
         var audioPathCache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -213,18 +213,18 @@ public partial class AnimationSequence
                         // remaining frames and clips are skipped.
                         if (tempSlots.Count >= 3600) break;
 
-                        var zrameEntry = clipFrameEntries[i];
+                        var frameEntry = clipFrameEntries[i];
                         // Each frame entry is capped at 16 MiB.
-                        var compressedBytes = HeroPackSecurity.ReadEntryBounded(zrameEntry, 16777216L);
-                        totalZrameMemory += compressedBytes.Length;
+                        var compressedBytes = HeroPackSecurity.ReadEntryBounded(frameEntry, 16777216L);
+                        totalFrameMemory += compressedBytes.Length;
 
-                        if (totalZrameMemory > 268435456) // 256 MB max
+                        if (totalFrameMemory > 268435456) // 256 MB max
                             throw new InvalidDataException($"Pack frame payload exceeds maximum allowed memory budget.");
 
                         tempSlots.Add(new FrameSlot
                         {
                             CompressedBytes = compressedBytes,
-                            EntryName = zrameEntry.Name,
+                            EntryName = frameEntry.Name,
                             Movement = _movementOverride ?? clip.Movement,
                             BehaviorState = clip.BehaviorState,
                             SpeedMultiplier = 1.0,
@@ -351,18 +351,18 @@ public partial class AnimationSequence
             }
 
             // WebP is preferred, and PNG is read only when a folder has no WebP frames.
-            var zrameFiles = Directory.GetFiles(clip.FramesDirectory, "frame_*.webp");
-            if (zrameFiles.Length == 0) zrameFiles = Directory.GetFiles(clip.FramesDirectory, "frame_*.png");
-            Array.Sort(zrameFiles);
+            var frameFiles = Directory.GetFiles(clip.FramesDirectory, "frame_*.webp");
+            if (frameFiles.Length == 0) frameFiles = Directory.GetFiles(clip.FramesDirectory, "frame_*.png");
+            Array.Sort(frameFiles);
 
-            if (zrameFiles.Length == 0) continue;
+            if (frameFiles.Length == 0) continue;
 
-            for (int i = 0; i < zrameFiles.Length; i++)
+            for (int i = 0; i < frameFiles.Length; i++)
             {
                 tempSlots.Add(new FrameSlot
                 {
-                    FilePath = zrameFiles[i],
-                    EntryName = Path.GetFileName(zrameFiles[i]),
+                    FilePath = frameFiles[i],
+                    EntryName = Path.GetFileName(frameFiles[i]),
                     Movement = _movementOverride ?? clip.ClipMovement,
                     BehaviorState = ClipBehaviorState.Auto,
                     SpeedMultiplier = clip.SpeedMultiplier,
@@ -375,7 +375,7 @@ public partial class AnimationSequence
                 // thread stays responsive.
                 if (i % 40 == 0)
                 {
-                    double clipPct = (double)i / Math.Max(1, zrameFiles.Length);
+                    double clipPct = (double)i / Math.Max(1, frameFiles.Length);
                     double overallPct = (c + clipPct) / totalClips;
                     progress?.Report((overallPct, $"Indexing frames: Clip {c + 1}/{totalClips} ({tempSlots.Count} frames)"));
                     await Task.Yield();
@@ -545,8 +545,8 @@ public partial class AnimationSequence
         lock (_lock) total = _slots.Count;
         if (total == 0) return null;
         // The index wraps in both directions. With 10 frames, -1 gives 9 and 23 gives 3.
-        var yMod = ((index % total) + total) % total;
-        return EnsureDecoded(yMod);
+        var wrappedIndex = ((index % total) + total) % total;
+        return EnsureDecoded(wrappedIndex);
     }
 
     public AnimationFrame? GetNextFrameForIndex(ref int frameIndex)
@@ -655,7 +655,7 @@ public partial class AnimationSequence
     /// <summary>
     /// This takes the lock itself, for callers that do not hold it.
     /// </summary>
-    private void ClearDecodedCacheUnsafe()
+    private void ClearDecodedCache()
     {
         lock (_lock) ClearDecodedCacheLocked();
     }

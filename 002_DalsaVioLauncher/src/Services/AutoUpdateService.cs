@@ -45,9 +45,9 @@ public static class AutoUpdateService
     {
         // The environment variable overrides the built-in URL. If neither is set, the base is
         // empty and relative download paths do not form an absolute URL.
-        var baked = Environment.GetEnvironmentVariable("HERO_UPDATE_BASE_URL");
-        if (!string.IsNullOrWhiteSpace(baked))
-            return baked.TrimEnd('/');
+        var overrideUrl = Environment.GetEnvironmentVariable("HERO_UPDATE_BASE_URL");
+        if (!string.IsNullOrWhiteSpace(overrideUrl))
+            return overrideUrl.TrimEnd('/');
         return BuiltInStudioUrl;
     }
 

@@ -158,7 +158,7 @@ namespace DalsaVio.Launcher.Services
                         : null;
                     if (scaled != null) toUse = scaled;
 
-                    var result_bmp = BitmapSource.Create(
+                    var decoded = BitmapSource.Create(
                         toUse.Width, toUse.Height, 96, 96,
                         PixelFormats.Pbgra32,
                         null,
@@ -166,8 +166,8 @@ namespace DalsaVio.Launcher.Services
                         toUse.ByteCount,
                         toUse.RowBytes);
                     // Frozen so callers on other threads can use it.
-                    result_bmp.Freeze();
-                    return result_bmp;
+                    decoded.Freeze();
+                    return decoded;
                 }
 
                 var bitmap = new BitmapImage();
