@@ -436,7 +436,7 @@ public class HeroPack : INotifyPropertyChanged
         get => EffectiveHeight;
         set
         {
-            var clamped = Math.Clamp(value, 140, 450);
+            var clamped = Math.Clamp(value, SettingLabels.HeightMin, SettingLabels.HeightMax);
             _heightOverride = clamped;
             ActiveOverlay?.SetCharacterHeight(clamped);
             OnPropertyChanged(nameof(CharacterHeight));
@@ -454,7 +454,7 @@ public class HeroPack : INotifyPropertyChanged
         get => EffectiveSpeed;
         set
         {
-            var clamped = Math.Clamp(value, 0.5, 10.0);
+            var clamped = Math.Clamp(value, SettingLabels.SpeedMin, SettingLabels.SpeedMax);
             _speedOverride = clamped;
             ActiveOverlay?.SetSpeed(clamped);
             OnPropertyChanged(nameof(WalkingSpeed));

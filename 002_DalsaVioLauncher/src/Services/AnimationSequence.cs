@@ -169,8 +169,7 @@ public partial class AnimationSequence
 
                         if (!File.Exists(tempAudioPath))
                         {
-                            // Audio entries are capped at 32 MiB.
-                            var audioBytes = HeroPackSecurity.ReadEntryBounded(audioEntry, 33554432L);
+                            var audioBytes = HeroPackSecurity.ReadEntryBounded(audioEntry, HeroPackSecurity.MaxAudioBytes);
                             File.WriteAllBytes(tempAudioPath, audioBytes);
                         }
 
@@ -211,14 +210,13 @@ public partial class AnimationSequence
                         if (token.IsCancellationRequested) break;
                         // There is a cap of 3600 frames across all clips. Once it is reached, the
                         // remaining frames and clips are skipped.
-                        if (tempSlots.Count >= 3600) break;
+                        if (tempSlots.Count >= HeroPackSecurity.MaxSequenceFrames) break;
 
                         var frameEntry = clipFrameEntries[i];
-                        // Each frame entry is capped at 16 MiB.
-                        var compressedBytes = HeroPackSecurity.ReadEntryBounded(frameEntry, 16777216L);
+                        var compressedBytes = HeroPackSecurity.ReadEntryBounded(frameEntry, HeroPackSecurity.MaxFrameBytes);
                         totalFrameMemory += compressedBytes.Length;
 
-                        if (totalFrameMemory > 268435456) // 256 MB max
+                        if (totalFrameMemory > HeroPackSecurity.MaxSequenceTotalFrameBytes)
                             throw new InvalidDataException($"Pack frame payload exceeds maximum allowed memory budget.");
 
                         tempSlots.Add(new FrameSlot

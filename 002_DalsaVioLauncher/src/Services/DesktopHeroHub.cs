@@ -573,8 +573,7 @@ public class DesktopHeroHub
 
             var manifestEntry = zip.GetEntry("manifest.json");
             if (manifestEntry == null) return null;
-            // The manifest is read with a 2 MiB cap (2097152 bytes).
-            var manifestJson = HeroPackSecurity.ReadEntryBounded(manifestEntry, 2097152);
+            var manifestJson = HeroPackSecurity.ReadEntryBounded(manifestEntry, HeroPackSecurity.MaxManifestBytes);
             var manifest = HeroPackManifest.Deserialize(manifestJson);
             if (manifest == null) return null;
             HeroPackSecurity.SanitizeManifest(manifest);
@@ -682,7 +681,7 @@ public class DesktopHeroHub
             {
                 var src =
                     FFmpegProcessor.LoadBitmapFromBytes(
-                        HeroPackSecurity.ReadEntryBounded(candidates[i], 16777216),
+                        HeroPackSecurity.ReadEntryBounded(candidates[i], HeroPackSecurity.MaxFrameBytes),
                         96,
                         candidates[i].FullName);
                 if (src != null)
