@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Immutable;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.IO.Compression;
-using System.Runtime.CompilerServices;
 
 namespace DalsaVio.Core.Packs
 {

@@ -82,7 +82,7 @@ namespace DalsaVio.Launcher
                     {
                         // The loop runs on a pool thread, so showing the window is marshalled to
                         // the UI dispatcher.
-                        Dispatcher.BeginInvoke(new Action(() => Views.HeroLauncherWindow.ShowLauncher()));
+                        Dispatcher.BeginInvoke(new Action(() => HeroLauncherWindow.ShowLauncher()));
                     }
                     catch (Exception ex)
                     {
@@ -196,11 +196,10 @@ namespace DalsaVio.Launcher
                 using var dummyEncStream = new MemoryStream(AssetEncryptionService.EncryptToBytes(dummyPlaintext));
                 bool isEncrypted = AssetEncryptionService.IsEncryptedContainer(dummyEncStream);
                 using var decStream = AssetEncryptionService.DecryptToMemoryStream(dummyEncStream);
-                byte[] decryptedData = decStream.ToArray();
 
                 // The check passes only when the ciphertext is recognised as encrypted and the
                 // round trip restores every byte.
-                bool isCryptOk = isEncrypted && dummyPlaintext.SequenceEqual(decryptedData);
+                bool isCryptOk = isEncrypted && dummyPlaintext.SequenceEqual(decStream.ToArray());
                 Console.WriteLine($"  AES-256 Engine: {(isCryptOk ? "OPERATIONAL (AES-256-CBC, PBKDF2-SHA256)" : "FAILED")}");
 
                 TempDirectoryManager.Instance.CleanUp();
@@ -222,21 +221,20 @@ namespace DalsaVio.Launcher
                     AppLog.Warn($"Could not open {webUrl} in the browser", ex);
                 }
 
-                var baseDir = AppDomain.CurrentDomain.BaseDirectory;
                 string? webProject = null;
-                var current = baseDir;
+                var current = AppDomain.CurrentDomain.BaseDirectory;
                 // Walks up from the base directory to the root, so the Studio project is found
                 // from any bin subfolder of the source tree.
                 while (!string.IsNullOrEmpty(current))
                 {
-                    var candidate = System.IO.Path.Combine(current, "DalsaVio.Studio", "DalsaVio.Studio.csproj");
-                    if (!File.Exists(candidate)) candidate = System.IO.Path.Combine(current, "stubs", "DalsaVio.Studio", "DalsaVio.Studio.csproj");
+                    var candidate = Path.Combine(current, "DalsaVio.Studio", "DalsaVio.Studio.csproj");
+                    if (!File.Exists(candidate)) candidate = Path.Combine(current, "stubs", "DalsaVio.Studio", "DalsaVio.Studio.csproj");
                     if (File.Exists(candidate))
                     {
                         webProject = candidate;
                         break;
                     }
-                    var dir = System.IO.Directory.GetParent(current);
+                    var dir = Directory.GetParent(current);
                     if (dir == null) break;
                     current = dir.FullName;
                 }
@@ -483,7 +481,7 @@ namespace DalsaVio.Launcher
                     var clipFramesDir = Path.Combine(manifestDir, sc.FramesSubdir);
                     // A clip whose frame folder is missing is silently skipped. Only when none
                     // remain does the runner fail.
-                    if (System.IO.Directory.Exists(clipFramesDir))
+                    if (Directory.Exists(clipFramesDir))
                     {
                         clips.Add(new CharacterClip
                         {

@@ -217,7 +217,7 @@ public partial class AnimationSequence
                         totalFrameMemory += compressedBytes.Length;
 
                         if (totalFrameMemory > HeroPackSecurity.MaxSequenceTotalFrameBytes)
-                            throw new InvalidDataException($"Pack frame payload exceeds maximum allowed memory budget.");
+                            throw new InvalidDataException("Pack frame payload exceeds maximum allowed memory budget.");
 
                         tempSlots.Add(new FrameSlot
                         {
@@ -381,8 +381,7 @@ public partial class AnimationSequence
             }
 
             // A trim duration, when set, replaces the clip's full duration.
-            double d = clip.TrimDurationSeconds > 0 ? clip.TrimDurationSeconds : clip.Duration.TotalSeconds;
-            totalDuration += d;
+            totalDuration += clip.TrimDurationSeconds > 0 ? clip.TrimDurationSeconds : clip.Duration.TotalSeconds;
         }
 
         // The first clip whose audio file exists supplies the soundtrack. Otherwise the audio is
@@ -409,7 +408,7 @@ public partial class AnimationSequence
                 }
                 catch (Exception ex)
                 {
-                    AppLog.Warn($"Could not extract the soundtrack from the first clip", ex);
+                    AppLog.Warn("Could not extract the soundtrack from the first clip", ex);
                 }
             }
         }
@@ -480,8 +479,7 @@ public partial class AnimationSequence
             return;
         }
 
-        var newNode = _lruOrder.AddLast(index);
-        _lruNodes[index] = newNode;
+        _lruNodes[index] = _lruOrder.AddLast(index);
     }
 
     /// <summary>
@@ -519,18 +517,17 @@ public partial class AnimationSequence
 
             if (start)
             {
-                int idx = prefetchIdx;
                 Task.Run(() =>
                 {
                     try
                     {
-                        EnsureDecoded(idx);
+                        EnsureDecoded(prefetchIdx);
                     }
                     finally
                     {
                         // This runs in a finally block so a failed decode does not leave the index
                         // marked as in flight forever.
-                        lock (_lock) _prefetchInFlight.Remove(idx);
+                        lock (_lock) _prefetchInFlight.Remove(prefetchIdx);
                     }
                 });
             }

@@ -32,7 +32,7 @@ public class DesktopHeroHub
     private readonly HashSet<string> _spawningPackIds = new(StringComparer.OrdinalIgnoreCase);
 
     // Serialises folder scans and the publishing of imported packs.
-    private readonly System.Threading.SemaphoreSlim _scanLock = new(1, 1);
+    private readonly SemaphoreSlim _scanLock = new(1, 1);
 
     private readonly System.Windows.Threading.DispatcherTimer _collisionTimer = new();
     private readonly System.Windows.Threading.DispatcherTimer _schedulerTimer = new();
@@ -149,7 +149,7 @@ public class DesktopHeroHub
     {
         try
         {
-            Application.Current?.Dispatcher.BeginInvoke(new Action(() => DalsaVio.Launcher.Views.HeroLauncherWindow.ShowLauncher()));
+            Application.Current?.Dispatcher.BeginInvoke(new Action(() => HeroLauncherWindow.ShowLauncher()));
         }
         catch (Exception ex)
         {
@@ -445,14 +445,13 @@ public class DesktopHeroHub
         {
             // The Downloads folder is fixed at construction, so a test can
             // point it at its own folder.
-            string downloadsDir = _downloadsDirectory;
-            if (!Directory.Exists(downloadsDir)) return result;
+            if (!Directory.Exists(_downloadsDirectory)) return result;
 
             string tracker = Path.Combine(CharactersDirectory, "known_downloads.json");
             var known = LoadKnownDownloads(tracker);
             bool changed = false;
 
-            foreach (var file in Directory.GetFiles(downloadsDir, "*.hero"))
+            foreach (var file in Directory.GetFiles(_downloadsDirectory, "*.hero"))
             {
                 var fileName = Path.GetFileName(file);
                 var lastWrite = File.GetLastWriteTimeUtc(file).Ticks;
@@ -754,7 +753,7 @@ public class DesktopHeroHub
             var verification = await Task.Run(() => VerifyPackFile(sourcePath));
             if (!verification.IsLoadable)
             {
-                System.Windows.MessageBox.Show(
+                MessageBox.Show(
                     "This hero pack was not imported because it is damaged or was tampered with.\n\n" + verification.Reason,
                     "Pack Refused", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -786,11 +785,11 @@ public class DesktopHeroHub
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show($"Failed to import hero pack:\n{ex.Message}", "Import Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show($"Failed to import hero pack:\n{ex.Message}", "Import Error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
-    public static DalsaVio.Core.Packs.PackVerification VerifyPackFile(string path)
+    public static PackVerification VerifyPackFile(string path)
     {
         using var fs = File.OpenRead(path);
         Stream zipSource;
@@ -930,8 +929,6 @@ public class DesktopHeroHub
 
         try
         {
-        try
-        {
             EnsureTrayIcon();
 
             var seq = new AnimationSequence();
@@ -945,8 +942,8 @@ public class DesktopHeroHub
                 // 450.
                 int targetDecodeHeight = (int)Math.Max(320, pack.Manifest.CharacterHeight * 1.5);
 
-                (System.IO.Compression.ZipArchive Zip, Stream Source, Core.Packs.PackVerification Signature) opened =
-                    await Task.Run<(System.IO.Compression.ZipArchive, Stream, Core.Packs.PackVerification)>(() =>
+                (System.IO.Compression.ZipArchive Zip, Stream Source, PackVerification Signature) opened =
+                    await Task.Run<(System.IO.Compression.ZipArchive, Stream, PackVerification)>(() =>
                     {
                         var rawZip = File.OpenRead(pack.FilePath);
                         Stream source = rawZip;
@@ -988,8 +985,7 @@ public class DesktopHeroHub
 
                 zip = opened.Zip;
                 zipStream = opened.Source;
-                var signature = opened.Signature;
-                pack.Signature = signature;
+                pack.Signature = opened.Signature;
 
                 seq.OverrideMovement(pack.EffectiveMotion);
                 // This callback runs when the sequence has finished reading the archive. It
@@ -1033,8 +1029,7 @@ public class DesktopHeroHub
 
             // The slot is the number of heroes already active. The first hero gets slot 0, the
             // second gets 1, and so on.
-            var currentActivePacks = InstalledPacks.Count(p => p.IsActive);
-            int slotIndex = currentActivePacks;
+            int slotIndex = InstalledPacks.Count(p => p.IsActive);
 
             var overlay = new DesktopCharacterOverlay();
             overlay.Sequence = seq;
@@ -1135,9 +1130,8 @@ public class DesktopHeroHub
             // The scheduler leaves a hero that failed to spawn alone until the user starts it
             // again, so a broken pack shows one error box instead of one every tick.
             pack.UserManuallyDismissed = true;
-            System.Windows.MessageBox.Show($"Failed to spawn hero '{pack.Name}':\n{ex.Message}", "Hero Spawner Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show($"Failed to spawn hero '{pack.Name}':\n{ex.Message}", "Hero Spawner Error", MessageBoxButton.OK, MessageBoxImage.Warning);
             return null;
-        }
         }
         finally
         {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using DalsaVio.Launcher.Models;
 
 namespace DalsaVio.Launcher.Services;
 
@@ -22,16 +23,16 @@ public static class PcmWavGenerator
     /// Returns a complete WAV for the chosen reaction style; any style not matched below falls
     /// through to the heroic fanfare.
     /// </summary>
-    public static byte[] GeneratePokeVoiceWav(double volume = 1.0, DalsaVio.Launcher.Models.ReactionAudioStyle style = DalsaVio.Launcher.Models.ReactionAudioStyle.HeroicFanfare)
+    public static byte[] GeneratePokeVoiceWav(double volume = 1.0, ReactionAudioStyle style = ReactionAudioStyle.HeroicFanfare)
     {
         var v = Math.Clamp(volume, 0.0, 1.0);
         return style switch
         {
-            DalsaVio.Launcher.Models.ReactionAudioStyle.PleasantChime => GenerateDualChime(200, 22050, 523.25, 659.25, v), // Soft double chime (the earlier default)
-            DalsaVio.Launcher.Models.ReactionAudioStyle.CartoonBoing => GenerateCartoonBoing(240, 22050, v),               // Comic springy boing
-            DalsaVio.Launcher.Models.ReactionAudioStyle.SciFiSpark => GenerateSciFiSpark(140, 22050, v),                   // Futuristic two-tone laser spark
-            DalsaVio.Launcher.Models.ReactionAudioStyle.BattleTaiko => GenerateBattleTaiko(170, 22050, v),                // Deep drum hit (taiko)
-            _ => GenerateHeroicFanfare(240, 22050, v)                                                                     // Bright heroic fanfare
+            ReactionAudioStyle.PleasantChime => GenerateDualChime(200, 22050, 523.25, 659.25, v), // Soft double chime (the earlier default)
+            ReactionAudioStyle.CartoonBoing => GenerateCartoonBoing(240, 22050, v),               // Comic springy boing
+            ReactionAudioStyle.SciFiSpark => GenerateSciFiSpark(140, 22050, v),                   // Futuristic two-tone laser spark
+            ReactionAudioStyle.BattleTaiko => GenerateBattleTaiko(170, 22050, v),                 // Deep drum hit (taiko)
+            _ => GenerateHeroicFanfare(240, 22050, v)                                             // Bright heroic fanfare
         };
     }
 

@@ -136,8 +136,7 @@ public class SoundEffectManager
 
             try
             {
-                var sessionDir = TempDirectoryManager.Instance.SessionRoot;
-                var sfxDir = Path.Combine(sessionDir, "sfx");
+                var sfxDir = Path.Combine(TempDirectoryManager.Instance.SessionRoot, "sfx");
                 if (!Directory.Exists(sfxDir)) Directory.CreateDirectory(sfxDir);
 
                 var footstepSfxPath = Path.Combine(sfxDir, "sfx_footstep.wav");
@@ -167,24 +166,19 @@ public class SoundEffectManager
                 _whooshPlayer = CreateSfxPlayer(whooshSfxPath);
 
                 // SoundPlayer fallbacks: mono, with the volume baked in.
-                var footstepStream = PcmWavGenerator.GenerateFootstepWav(_isMuted ? 0.0 : _volume);
-                _footstepFallback = new SoundPlayer(new MemoryStream(footstepStream));
+                _footstepFallback = new SoundPlayer(new MemoryStream(PcmWavGenerator.GenerateFootstepWav(_isMuted ? 0.0 : _volume)));
                 _footstepFallback.LoadAsync();
 
-                var pokeStream = PcmWavGenerator.GeneratePokeVoiceWav(_isMuted ? 0.0 : _volume, _reactionStyle);
-                _clickFallback = new SoundPlayer(new MemoryStream(pokeStream));
+                _clickFallback = new SoundPlayer(new MemoryStream(PcmWavGenerator.GeneratePokeVoiceWav(_isMuted ? 0.0 : _volume, _reactionStyle)));
                 _clickFallback.LoadAsync();
 
-                var celebStream = PcmWavGenerator.GenerateCelebrationFanfareWav(_isMuted ? 0.0 : _volume);
-                _celebrationFallback = new SoundPlayer(new MemoryStream(celebStream));
+                _celebrationFallback = new SoundPlayer(new MemoryStream(PcmWavGenerator.GenerateCelebrationFanfareWav(_isMuted ? 0.0 : _volume)));
                 _celebrationFallback.LoadAsync();
 
-                var dropStream = PcmWavGenerator.GenerateDropLandingWav(_isMuted ? 0.0 : _volume);
-                _dropFallback = new SoundPlayer(new MemoryStream(dropStream));
+                _dropFallback = new SoundPlayer(new MemoryStream(PcmWavGenerator.GenerateDropLandingWav(_isMuted ? 0.0 : _volume)));
                 _dropFallback.LoadAsync();
 
-                var whooshStream = PcmWavGenerator.GenerateWhooshWav(_isMuted ? 0.0 : _volume);
-                _whooshFallback = new SoundPlayer(new MemoryStream(whooshStream));
+                _whooshFallback = new SoundPlayer(new MemoryStream(PcmWavGenerator.GenerateWhooshWav(_isMuted ? 0.0 : _volume)));
                 _whooshFallback.LoadAsync();
 
                 _isInitialized = true;
@@ -204,8 +198,7 @@ public class SoundEffectManager
         {
         try
         {
-            var sessionDir = TempDirectoryManager.Instance.SessionRoot;
-            var sfxDir = Path.Combine(sessionDir, "sfx");
+            var sfxDir = Path.Combine(TempDirectoryManager.Instance.SessionRoot, "sfx");
             var pokeSfxPath = Path.Combine(sfxDir, "sfx_poke.wav");
 
             // Overwriting the file only affects the existing player after it reopens the URI on
@@ -221,8 +214,7 @@ public class SoundEffectManager
                 _clickReactionPlayer = CreateSfxPlayer(pokeSfxPath);
             }
 
-            var pokeStream = PcmWavGenerator.GeneratePokeVoiceWav(_isMuted ? 0.0 : _volume, _reactionStyle);
-            _clickFallback = new SoundPlayer(new MemoryStream(pokeStream));
+            _clickFallback = new SoundPlayer(new MemoryStream(PcmWavGenerator.GeneratePokeVoiceWav(_isMuted ? 0.0 : _volume, _reactionStyle)));
             _clickFallback.LoadAsync();
         }
         catch (Exception ex)
@@ -263,12 +255,10 @@ public class SoundEffectManager
             if (_whooshPlayer != null) _whooshPlayer.Volume = v;
             if (_customVoicePlayer != null) _customVoicePlayer.Volume = v;
 
-            var footstepStream = PcmWavGenerator.GenerateFootstepWav(v);
-            _footstepFallback = new SoundPlayer(new MemoryStream(footstepStream));
+            _footstepFallback = new SoundPlayer(new MemoryStream(PcmWavGenerator.GenerateFootstepWav(v)));
             _footstepFallback.LoadAsync();
 
-            var pokeStream = PcmWavGenerator.GeneratePokeVoiceWav(v, _reactionStyle);
-            _clickFallback = new SoundPlayer(new MemoryStream(pokeStream));
+            _clickFallback = new SoundPlayer(new MemoryStream(PcmWavGenerator.GeneratePokeVoiceWav(v, _reactionStyle)));
             _clickFallback.LoadAsync();
 
             _celebrationFallback = new SoundPlayer(new MemoryStream(PcmWavGenerator.GenerateCelebrationFanfareWav(v)));

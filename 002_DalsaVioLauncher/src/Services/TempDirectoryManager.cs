@@ -49,7 +49,7 @@ public class TempDirectoryManager : IDisposable
         // Stale-folder cleanup runs in the background so startup is not delayed. Only folders not
         // written for more than 24 hours are removed, and a session folder only when no running
         // instance holds its lock file.
-        _ = System.Threading.Tasks.Task.Run(() => CleanupOldSessions(baseTemp));
+        _ = Task.Run(() => CleanupOldSessions(baseTemp));
     }
 
     private static void CleanupOldSessions(string baseTemp)

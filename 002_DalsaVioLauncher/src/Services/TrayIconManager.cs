@@ -226,8 +226,7 @@ public class TrayIconManager : IDisposable
         // fatal.
         if (EnableGlobalBossKey && _hwndSource.Handle != IntPtr.Zero)
         {
-            bool success = RegisterHotKey(_hwndSource.Handle, HUB_BOSS_KEY_ID, MOD_CONTROL | MOD_SHIFT, VK_H);
-            if (!success)
+            if (!RegisterHotKey(_hwndSource.Handle, HUB_BOSS_KEY_ID, MOD_CONTROL | MOD_SHIFT, VK_H))
             {
                 AppLog.Warn(
                     $"Could not register the Ctrl+Shift+H boss key (Win32 error {Marshal.GetLastWin32Error()})");
@@ -373,7 +372,7 @@ public class TrayIconManager : IDisposable
         CloseActiveTrayMenu();
 
         // A menu supplied by the provider overrides the built-in one completely.
-        System.Windows.Controls.ContextMenu? provided = ContextMenuProvider?.Invoke();
+        ContextMenu? provided = ContextMenuProvider?.Invoke();
         if (provided != null)
         {
             _activeTrayMenu = provided;
@@ -383,29 +382,29 @@ public class TrayIconManager : IDisposable
             return;
         }
 
-        System.Windows.Controls.ContextMenu menu = new();
+        ContextMenu menu = new();
         _activeTrayMenu = menu;
         _activeTrayMenu.Closed += (s, e) => _activeTrayMenu = null;
 
         if (!IsStandaloneMode)
         {
-            var openStudio = new System.Windows.Controls.MenuItem { Header = "Open Studio" };
+            var openStudio = new MenuItem { Header = "Open Studio" };
             openStudio.Click += (s, e) => OnOpenStudioRequested?.Invoke();
             menu.Items.Add(openStudio);
 
-            var stopCharacter = new System.Windows.Controls.MenuItem { Header = "Stop hero" };
+            var stopCharacter = new MenuItem { Header = "Stop hero" };
             stopCharacter.Click += (s, e) => OnStopCharacterRequested?.Invoke();
             menu.Items.Add(stopCharacter);
 
-            menu.Items.Add(new System.Windows.Controls.Separator());
+            menu.Items.Add(new Separator());
 
-            var exitApp = new System.Windows.Controls.MenuItem { Header = "Exit DalsaVio" };
+            var exitApp = new MenuItem { Header = "Exit DalsaVio" };
             exitApp.Click += (s, e) => OnExitAppRequested?.Invoke();
             menu.Items.Add(exitApp);
         }
         else
         {
-            var exitApp = new System.Windows.Controls.MenuItem { Header = "Exit" };
+            var exitApp = new MenuItem { Header = "Exit" };
             exitApp.Click += (s, e) => OnExitAppRequested?.Invoke();
             menu.Items.Add(exitApp);
         }
